@@ -70,7 +70,7 @@ public abstract class StorableObject<TModel, TData> :
     {
         // The store returns the version it actually wrote, so a negative version is replaced by
         // the concrete one assigned on save.
-        this.Version = await ObjectStorage.StoreAsync<TData>(
+        this.Version = await ObjectStore.StoreAsync<TData>(
             StorageTarget.Default,
             this.Data,
             this.Language,
@@ -121,7 +121,7 @@ public abstract class StorableObject<TModel, TData> :
         }
         else
         {
-            (this.Data, this.Version) = await ObjectStorage.LoadAsync<TData>(
+            (this.Data, this.Version) = await ObjectStore.LoadAsync<TData>(
                 StorageTarget.Default,
                 this.Language,
                 this.Version,
