@@ -77,7 +77,7 @@ public static class ObjectStore
         await using (var stream = await Storage.Current.OpenWriteAsync(
             Storage.Current.GetPath(target, language, name, version, tag, compress)))
         {
-            await MessagePackSerializer.SerializeAsync(stream, data, compress ? Compressed : MessagePackSerializerOptions.Standard);
+            await MessagePackSerializer.SerializeAsync(stream, data, Options(compress));
         }
 
         LatestVersions[Key(target, language, name, tag)] = Math.Max(FindLatestVersion(target, language, name, tag), version);
@@ -107,8 +107,7 @@ public static class ObjectStore
                     continue;
 
                 await using var stream = await Storage.Current.OpenReadAsync(path);
-                var data = await MessagePackSerializer.DeserializeAsync<TData>(stream,
-                    compressed ? Compressed : MessagePackSerializerOptions.Standard);
+                var data = await MessagePackSerializer.DeserializeAsync<TData>(stream, Options(compressed));
                 return (data, version);
             }
         }
@@ -119,7 +118,7 @@ public static class ObjectStore
     public static Task<bool> ExistsAsync(IStorageTarget target, Language language, string typeName,
         int version, string? tag, bool compress)
     {
-        return Task.FromResult(Storage.Current.Exists(Storage.Current.GetPath(target, language, typeName, version, tag, compress)));
+        return Task.FromResult(Exists(target, language, typeName, version, tag, compress));
     }
 
     /// <summary>
@@ -164,9 +163,8 @@ public static class ObjectStore
                 Storage.Current.GetPath(target, language, typeName, 0, tag, true)));
             return Storage.Current.ListFolders(typeFolder)
                 .Select(folder => int.TryParse(Path.GetFileName(folder).TrimStart('v'), out var version) ? version : -1)
-                .Where(version => version >= 0 && (
-                    Storage.Current.Exists(Storage.Current.GetPath(target, language, typeName, version, tag, true)) ||
-                    Storage.Current.Exists(Storage.Current.GetPath(target, language, typeName, version, tag, false))))
+                .Where(version => version >= 0 && (Exists(target, language, typeName, version, tag, true) ||
+                    Exists(target, language, typeName, version, tag, false)))
                 .DefaultIfEmpty(-1)
                 .Max();
         });
@@ -181,6 +179,12 @@ public static class ObjectStore
         LatestVersions.TryRemove(Key(target, language, typeName, tag), out _);
         return Task.CompletedTask;
     }
+
+    private static bool Exists(IStorageTarget target, Language language, string typeName, int version, string? tag, bool compress)
+        => Storage.Current.Exists(Storage.Current.GetPath(target, language, typeName, version, tag, compress));
+
+    private static MessagePackSerializerOptions Options(bool compressed)
+        => compressed ? Compressed : MessagePackSerializerOptions.Standard;
 
     private static (string, Language, string, string) Key(IStorageTarget target, Language language, string typeName, string? tag)
         => (target.Name, language, typeName, tag ?? string.Empty);
