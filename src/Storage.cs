@@ -59,24 +59,39 @@ public static class Storage
             // GetOrAdd may construct a spare lock that is then discarded; all callers on a path
             // still get the single stored instance.
             rw = RW_Locker.GetOrAdd(path, new AsyncReaderWriterLockSlim());
-            // The count is taken before the read/write lock is entered, so a failed attempt below
-            // throws while still counted and its reference is never dropped unless ReleaseFile is
-            // called.
+            // The count is taken before the read/write lock is entered, so that the lock object
+            // stays while it is tried; a failed attempt below drops its reference again.
             Counter.AddOrUpdate(path, 1, (k, v) => v + 1);
             Locker.ReleaseLock(path);
         }
         else
             throw new Exception("Failed to acquire a read lock for file " + path);
 
-        if (access == FileAccess.Read)
+        try
         {
-            // A zero timeout means no waiting: a file already held in a conflicting mode fails at
-            // once instead of queuing.
-            if (!await rw.TryEnterReadLockAsync(0, cancellationToken))
-                throw new Exception("Failed to acquire a read lock for file " + path);
+            if (access == FileAccess.Read)
+            {
+                // A zero timeout means no waiting: a file already held in a conflicting mode fails
+                // at once instead of queuing.
+                if (!await rw.TryEnterReadLockAsync(0, cancellationToken))
+                    throw new Exception("Failed to acquire a read lock for file " + path);
+            }
+            else if (!await rw.TryEnterWriteLockAsync(0, cancellationToken))
+                throw new Exception("Failed to acquire a write lock for file " + path);
         }
-        else if (!await rw.TryEnterWriteLockAsync(0, cancellationToken))
-            throw new Exception("Failed to acquire a write lock for file " + path);
+        catch
+        {
+            // Nothing was locked, so only the reference is dropped, and with the last one the lock
+            // object and counter, as in ReleaseFile.
+            Locker.TryLock(path);
+            if (Counter.AddOrUpdate(path, 0, (k, v) => v - 1) == 0)
+            {
+                RW_Locker.TryRemove(path, out var _);
+                Counter.TryRemove(path, out var _);
+            }
+            Locker.ReleaseLock(path);
+            throw;
+        }
     }
     /// <summary>
     /// Releases a lock on a file that was acquired with <see cref="LockFile"/>.

@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Reflection;
 using Mosaik.Core;
 using Xunit;
 
@@ -32,5 +34,10 @@ public class StorageTests
         Storage.ReleaseFile(path, FileAccess.Write);
         await Storage.LockFile(path, FileAccess.Write);
         Storage.ReleaseFile(path, FileAccess.Write);
+
+        // The failed attempts leave no lock entry behind once every lock is released.
+        var counter = (ConcurrentDictionary<string, int>)typeof(Storage)
+            .GetField("Counter", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        Assert.False(counter.ContainsKey(path));
     }
 }
