@@ -126,16 +126,10 @@ namespace Mosaik.Core
             // Overridden models cannot be deleted, and this case throws rather than being ignored.
             if (ObjectStore.IsModelOverriden(this)) throw new Exception("Cannot delete this model, as it is loaded using an override.");
 
-            // An unknown type and any deletion error are both silently ignored.
+            // An unknown type is silently ignored; a deletion error reaches the caller.
             if (ObjectStore.TryGetType(this.ModelType, out Type type))
             {
-                try
-                {
-                    await this.DynamicDeleteAsync(type);
-                }
-                catch
-                {
-                }
+                await this.DynamicDeleteAsync(type);
             }
         }
 

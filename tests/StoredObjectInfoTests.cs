@@ -16,6 +16,14 @@ public class StoredObjectInfoTests
 
         Assert.True(await info.ExistsAsync());
         Assert.Equal("hola", (await info.FromStoreAsync<TestModel>(true)).Data.Text);
+
+        // A deletion that fails, here as the file is being read, reaches the caller.
+        var path = Storage.Current.GetPath(StorageTarget.Default, Language.Spanish, nameof(TestData), 0, model.Tag, true);
+        await Storage.LockFile(path, FileAccess.Read);
+        await Assert.ThrowsAsync<Exception>(info.DeleteAsync);
+        Storage.ReleaseFile(path, FileAccess.Read);
+        Assert.True(await info.ExistsAsync());
+
         await info.DeleteAsync();
         Assert.False(await info.ExistsAsync());
     }
