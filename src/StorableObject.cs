@@ -19,7 +19,7 @@ public abstract class StorableObject<TModel, TData> :
     public TData Data { get; set; }
 
     /// <summary>
-    /// Version of of the stored model. A negative version will
+    /// Version of the stored model. A negative version will
     /// load the latest version in the file system. Usually, if you are
     /// retrieving an existing model from the file system, the version
     /// will be updated to the version that was loaded.
