@@ -26,7 +26,7 @@ namespace Mosaik.Core
                 modelType = value;
                 // Old type names are rewritten on every set, so a name starting with "Mosaik.NLU"
                 // is stored as "Catalyst...". Replace acts on every occurrence, not only the
-                // prefix. A null value throws here, before any assignment is kept.
+                // prefix. A null value throws here, after it has been assigned.
                 if(modelType.StartsWith("Mosaik.NLU"))
                 {
                     modelType = modelType.Replace("Mosaik.NLU", "Catalyst");
@@ -135,8 +135,8 @@ namespace Mosaik.Core
 
         public async Task<T> FromStoreAsync<T>(bool logError)
         {
-            // The dynamic cast lets a runtime conversion apply; a mismatched T still throws
-            // InvalidCastException.
+            // The dynamic cast lets a runtime conversion apply; a mismatched T throws a
+            // RuntimeBinderException.
             dynamic val = await this.FromStoreAsync(logError);
 
             return (T)val;
